@@ -24,6 +24,20 @@ namespace DALRITRO.Tools.EncryptConfigSections.Tests
             return (process.ExitCode, output + error.Result);
         }
 
+        private const string ConfigFile = "DALRITRO.Server.WindowsService.exe.config";
+        private const string MailSection = "DALRITRO.Server.WindowsService.MailSection,DALRITRO.Server.WindowsService";
+
+        // A fresh folder holding the service stand-in, as the tool's users run it.
+        private static string NewServiceFolder()
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            foreach (var file in new[] { "DALRITRO.Server.WindowsService.exe", ConfigFile })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(folder, file));
+            }
+            return folder;
+        }
+
         [Fact]
         public void ArgumentWithoutCommaIsReportedAndFailsTheRun()
         {
@@ -31,6 +45,18 @@ namespace DALRITRO.Tools.EncryptConfigSections.Tests
 
             Assert.Contains("NoCommaHere was improperly defined", output);
             Assert.NotEqual(0, exitCode);
+        }
+
+        [Fact]
+        public void MissingSectionIsReportedAndEndsTheRun()
+        {
+            var folder = NewServiceFolder();
+            var before = File.ReadAllText(Path.Combine(folder, ConfigFile));
+
+            var (_, output) = RunTool(folder, "X.NoSuchSection,Y", MailSection);
+
+            Assert.Contains("Config section NoSuchSection is not specified", output);
+            Assert.Equal(before, File.ReadAllText(Path.Combine(folder, ConfigFile)));
         }
     }
 }
