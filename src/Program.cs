@@ -23,7 +23,7 @@ namespace DALRITRO.Tools.EncryptConfigSections
 
             var configFileMap = new ExeConfigurationFileMap { ExeConfigFilename = configFilePath };
             var customConfig = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
-            var config = (customConfig.GetSection(sectionName) as TConfig);
+            var config = customConfig.GetSection(sectionName) as TConfig;
             AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(ConfigResolveEventHandler);
             return config;
         }
@@ -35,7 +35,7 @@ namespace DALRITRO.Tools.EncryptConfigSections
 
             var configFileMap = new ExeConfigurationFileMap { ExeConfigFilename = configFilePath };
             customConfig = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
-            var config = (customConfig.GetSection(sectionName));
+            var config = customConfig.GetSection(sectionName);
             AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(ConfigResolveEventHandler);
             return config;
         }
