@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
@@ -51,7 +50,6 @@ namespace DALRITRO.Tools.EncryptConfigSections
 
             Console.WriteLine("Checking args..");
 
-            List<string> listArgs = null;
             if (args == null)
             {
                 Console.WriteLine("args are null, not sure which section you want me to encrypt, exiting..");
@@ -60,9 +58,8 @@ namespace DALRITRO.Tools.EncryptConfigSections
             else
             {
                 Console.WriteLine("Something got sent from above...");
-                listArgs = new List<string>(args);
             }
-            foreach (var arg in listArgs)
+            foreach (var arg in args)
             {
                 Console.WriteLine("Working on {0} parameter", arg);
                 try
